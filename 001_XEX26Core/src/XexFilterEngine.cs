@@ -68,8 +68,8 @@ public sealed class XexFilterEngine
         _cuts = _o.Split is null ? [] : OptionParser.SplitAddresses(_o.Split);
         _newAddresses = _o.Addresses is null ? [] : OptionParser.NewAddresses(_o.Addresses);
         List<(int Start, int End)> extract = _o.Extract is null ? [] : OptionParser.ExtractRanges(_o.Extract);
-        List<(int Address, int Value)> assigns = _o.Values is null ? [] : OptionParser.Assignments(_o.Values, word: false);
-        List<(int Address, int Value)> words = _o.Words is null ? [] : OptionParser.Assignments(_o.Words, word: true);
+        List<(int Address, int Value)> assigns = _o.Values is null ? [] : OptionParser.Assignments(_o.Values, words: false);
+        List<(int Address, int Value)> words = _o.Words is null ? [] : OptionParser.Assignments(_o.Words, words: true);
         HashSet<long> exclude = _o.Exclude is null ? [] : OptionParser.BlockIndexes(_o.Exclude, "Invalid block exclusion list", "Invalid block exclusion list (double \"-\")").ToHashSet();
 
         _mapping = _o.MemoryMap || _o.Extract is not null;
