@@ -587,11 +587,21 @@ public sealed class MainForm : Form
 
     void ShowLabels()
     {
-        string text = string.Join(Environment.NewLine, Labels.All.Select(l => $"{l.Name,-8} = {BlockFormatter.Hex(l.Value)} ({l.Value})"));
+        string text = string.Join(Environment.NewLine, Labels.All.Select(l => $"{l.Name,-8} = {BlockFormatter.Hex(l.Address)} ({l.Address})"));
         MessageBox.Show(this, "Návestia použiteľné v zoznamoch adries:\n\n" + text, "Návestia", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     void ShowAbout() => MessageBox.Show(this, $"{ProductInfo.Name}\nVerzia {ProductInfo.Version}\n\nAutor: {ProductInfo.Author}\n\nAnalýza a úprava binárnych súborov Atari 8-bit (XEX/COM/EXE).", "O programe", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+    /// <summary>
+    /// Stands in for Control.LogicalToDeviceUnits, which Mono's Windows Forms lacks: logical units
+    /// scaled by the screen's DPI over 96.
+    /// </summary>
+    new int LogicalToDeviceUnits(int value)
+    {
+        using Graphics screen = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(value * screen.DpiX / 96f);
+    }
 
     /// <summary>
     /// Blank or whitespace-only text yields null, so the option is left out of the filter run and
