@@ -87,8 +87,9 @@ public sealed class MainForm : Form
     {
         MenuStrip menu = new();
         ToolStripMenuItem fileMenu = new("&Súbor");
-        fileMenu.DropDownItems.Add(new ToolStripMenuItem("&Pridať súbory...", null, (_, _) => BrowseFiles(), Keys.Control | Keys.O));
-        fileMenu.DropDownItems.Add(new ToolStripMenuItem("&Uložiť výstup", null, (_, _) => SaveOutput(), Keys.Control | Keys.S));
+        // The shortcuts are set as properties, since Mono's constructor with shortcut keys drops them.
+        fileMenu.DropDownItems.Add(new ToolStripMenuItem("&Pridať súbory...", null, (_, _) => BrowseFiles()) { ShortcutKeys = Keys.Control | Keys.O });
+        fileMenu.DropDownItems.Add(new ToolStripMenuItem("&Uložiť výstup", null, (_, _) => SaveOutput()) { ShortcutKeys = Keys.Control | Keys.S });
         fileMenu.DropDownItems.Add("&Vymazať všetko", null, (_, _) => ClearAll());
         fileMenu.DropDownItems.Add(new ToolStripSeparator());
         fileMenu.DropDownItems.Add("&Koniec", null, (_, _) => Close());
