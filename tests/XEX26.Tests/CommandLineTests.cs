@@ -128,6 +128,7 @@ public class CommandLineTests
 
     [Theory]
     [InlineData("-q IN", "Unknown option: q|Check command line, use '")]
+    [InlineData("--quiet IN", "Unknown option: -|Check command line, use '")]
     [InlineData("-o", "Check command line, use '")]
     [InlineData("-i", "Check command line, use '")]
     [InlineData("-i 1 IN", "-o option is required for selected options")]

@@ -78,7 +78,9 @@ public static class CommandLine
             {
                 stderr.WriteLine($"Unknown option: {option}");
                 errors++;
-                if (attached.Length == 0)
+                // An unknown long option (--name) is dropped whole; taken letter by letter it would
+                // come back as the same argument.
+                if (attached.Length == 0 || option == '-')
                 {
                     i++;
                     rest = null;
