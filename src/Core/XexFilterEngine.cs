@@ -28,7 +28,7 @@ public sealed class XexFilterEngine
     private readonly List<FilterBlock> _outputBlocks = [];
     private readonly byte[] _map = new byte[0x10000]; // $0000-$FFFF
 
-    private FilterOptions _o = new FilterOptions();
+    private FilterOptions _options = new FilterOptions();
     private List<int> _cuts = [];
     private List<(int Start, int? End)> _newAddresses = [];
     private int _newAddressPos;
@@ -47,58 +47,58 @@ public sealed class XexFilterEngine
 
     public void Run(FilterOptions options, Func<string, Stream>? openOutput = null)
     {
-        _o = options;
+        _options = options;
         // Every option that shapes output needs -o; without it Run only reads the inputs and logs
         // them.
-        if ((_o.MaxFill is not null || _o.Include is not null || _o.Split is not null
-            || _o.DataOnly || _o.Extract is not null || _o.Addresses is not null
-            || _o.MemoryMap || _o.RemoveZeros || _o.Exclude is not null) && _o.Output is null)
+        if ((_options.MaxFill is not null || _options.Include is not null || _options.Split is not null
+            || _options.DataOnly || _options.Extract is not null || _options.Addresses is not null
+            || _options.MemoryMap || _options.RemoveZeros || _options.Exclude is not null) && _options.Output is null)
             throw new XexFilterException("-o option is required for selected options");
-        if ((_o.Addresses is not null || _o.Split is not null) && (_o.DataOnly || _o.MemoryMap))
+        if ((_options.Addresses is not null || _options.Split is not null) && (_options.DataOnly || _options.MemoryMap))
             throw new XexFilterException("Do not use -a or -s options with -d or -m");
-        if ((_o.Addresses is not null || _o.MemoryMap) && _o.RemoveZeros)
+        if ((_options.Addresses is not null || _options.MemoryMap) && _options.RemoveZeros)
             throw new XexFilterException("Do not use -a or -m options with -r");
-        if (_o.MemoryMap && _o.Extract is not null)
+        if (_options.MemoryMap && _options.Extract is not null)
             throw new XexFilterException("Do not use -m option with -e");
-        if (_o.Exclude is not null && _o.Include is not null)
+        if (_options.Exclude is not null && _options.Include is not null)
             throw new XexFilterException("Do not use -x option with -i");
 
-        List<long>? include = _o.Include is null ? null : OptionParser.BlockIndexes(_o.Include, "Invalid block count list", "Invalid block count list (double \"-\")");
-        long? maxFill = _o.MaxFill is null ? null : OptionParser.MaxFill(_o.MaxFill);
-        _cuts = _o.Split is null ? [] : OptionParser.SplitAddresses(_o.Split);
-        _newAddresses = _o.Addresses is null ? [] : OptionParser.NewAddresses(_o.Addresses);
-        List<(int Start, int End)> extract = _o.Extract is null ? [] : OptionParser.ExtractRanges(_o.Extract);
-        List<(int Address, int Value)> assigns = _o.Values is null ? [] : OptionParser.Assignments(_o.Values, words: false);
-        List<(int Address, int Value)> words = _o.Words is null ? [] : OptionParser.Assignments(_o.Words, words: true);
-        HashSet<long> exclude = _o.Exclude is null ? [] : OptionParser.BlockIndexes(_o.Exclude, "Invalid block exclusion list", "Invalid block exclusion list (double \"-\")").ToHashSet();
+        List<long>? include = _options.Include is null ? null : OptionParser.BlockIndexes(_options.Include, "Invalid block count list", "Invalid block count list (double \"-\")");
+        long? maxFill = _options.MaxFill is null ? null : OptionParser.MaxFill(_options.MaxFill);
+        _cuts = _options.Split is null ? [] : OptionParser.SplitAddresses(_options.Split);
+        _newAddresses = _options.Addresses is null ? [] : OptionParser.NewAddresses(_options.Addresses);
+        List<(int Start, int End)> extract = _options.Extract is null ? [] : OptionParser.ExtractRanges(_options.Extract);
+        List<(int Address, int Value)> assigns = _options.Values is null ? [] : OptionParser.Assignments(_options.Values, words: false);
+        List<(int Address, int Value)> words = _options.Words is null ? [] : OptionParser.Assignments(_options.Words, words: true);
+        HashSet<long> exclude = _options.Exclude is null ? [] : OptionParser.BlockIndexes(_options.Exclude, "Invalid block exclusion list", "Invalid block exclusion list (double \"-\")").ToHashSet();
 
-        _mapping = _o.MemoryMap || _o.Extract is not null;
+        _mapping = _options.MemoryMap || _options.Extract is not null;
 
-        foreach (string file in _o.Files)
+        foreach (string file in _options.Files)
             ReadInput(file);
 
         // Values and words are added after all files, so their blocks get the highest indexes,
         // which -i and -x lists refer to.
-        if (_o.Values is not null)
+        if (_options.Values is not null)
         {
             _log.WriteLine("Adding values...");
             foreach ((int addr, int v) in assigns)
                 AddInput(addr, addr, [(byte)v], "-v", null);
         }
-        if (_o.Words is not null)
+        if (_options.Words is not null)
         {
             _log.WriteLine("Adding words...");
             foreach ((int addr, int v) in words)
                 AddInput(addr, addr + 1, [(byte)v, (byte)(v >> 8)], "-w", null);
         }
 
-        if (_o.Output is null) return; // iba analýza
+        if (_options.Output is null) return; // iba analýza
 
-        _log.WriteLine("Writing \"" + _o.Output + "\"...");
-        Stream? fout = null;
+        _log.WriteLine("Writing \"" + _options.Output + "\"...");
+        Stream? stream = null;
         if (openOutput is not null)
         {
-            try { fout = openOutput(_o.Output); }
+            try { stream = openOutput(_options.Output); }
             catch (Exception) { throw new XexFilterException("ERROR - Cannot write output file"); }
         }
 
@@ -106,9 +106,9 @@ public sealed class XexFilterEngine
         {
             WriteOutput(include, exclude, maxFill, extract);
             OutputData = _out.ToArray();
-            fout?.Write(OutputData);
+            stream?.Write(OutputData);
         }
-        finally { fout?.Dispose(); }
+        finally { stream?.Dispose(); }
         _log.WriteLine($"{_written} bytes written");
     }
 
@@ -121,7 +121,7 @@ public sealed class XexFilterEngine
         try { data = File.ReadAllBytes(file); }
         catch (Exception) { throw new XexFilterException("ERROR - Cannot open " + file); }
 
-        if (_o.RawInput)
+        if (_options.RawInput)
         {
             // Raw input is cut into 64 KiB pieces, each loaded at $0000. Example: 70000 bytes give
             // $0000-$FFFF and $0000-$116F.
@@ -145,23 +145,23 @@ public sealed class XexFilterEngine
                     header = true;
                     break;
                 case XexEventKind.IncompleteAddress:
-                    if (ev.InEndAddress && !header && !_o.Fix) throw new XexFilterException("ERROR - Not an XEX file");
-                    if (!_o.Fix) throw new XexFilterException("ERROR - Corrupt file: Incomplete address");
+                    if (ev.InEndAddress && !header && !_options.Fix) throw new XexFilterException("ERROR - Not an XEX file");
+                    if (!_options.Fix) throw new XexFilterException("ERROR - Corrupt file: Incomplete address");
                     _log.WriteLine("Incomplete address!");
                     break;
                 case XexEventKind.ExtraPointers:
-                    if (!header && !_o.Fix) throw new XexFilterException("ERROR - Not an XEX file");
-                    if (!_o.Fix) throw new XexFilterException("ERROR - Extra pointers at end of file");
+                    if (!header && !_options.Fix) throw new XexFilterException("ERROR - Not an XEX file");
+                    if (!_options.Fix) throw new XexFilterException("ERROR - Extra pointers at end of file");
                     break;
                 case XexEventKind.InvalidRange:
-                    if (!header && !_o.Fix) throw new XexFilterException("ERROR - Not an XEX file");
+                    if (!header && !_options.Fix) throw new XexFilterException("ERROR - Not an XEX file");
                     _log.WriteLine($"-: {ev.Start}-{ev.End} [{BlockFormatter.Hex(ev.Start)}-{BlockFormatter.Hex(ev.End)}]");
-                    if (!_o.Fix) throw new XexFilterException("ERROR - Corrupt file: invalid addresses");
+                    if (!_options.Fix) throw new XexFilterException("ERROR - Corrupt file: invalid addresses");
                     _log.WriteLine("Corrupt file: invalid addresses");
                     break;
                 case XexEventKind.Block:
-                    if (!header && !_o.Fix) throw new XexFilterException("ERROR - Not an XEX file");
-                    if (ev.IsTruncated && !_o.Fix)
+                    if (!header && !_options.Fix) throw new XexFilterException("ERROR - Not an XEX file");
+                    if (ev.IsTruncated && !_options.Fix)
                     {
                         _log.WriteLine(BlockFormatter.BlockLine(_inputBlocks.Count + 1, ev.Start, ev.End, ev.Data, null));
                         throw new XexFilterException($"ERROR - Corrupt file: {ev.ReadLength} bytes of {ev.Length}");
@@ -187,7 +187,7 @@ public sealed class XexFilterEngine
 
     private void WriteOutput(List<long>? include, HashSet<long> exclude, long? maxFill, List<(int Start, int End)> extract)
     {
-        if (!_o.DataOnly)
+        if (!_options.DataOnly)
         {
             _out.Write([0xFF, 0xFF]);
             _written = 2;
@@ -195,15 +195,15 @@ public sealed class XexFilterEngine
         }
         // -i keeps its own order and duplicates; otherwise every input block except excluded ones,
         // in input order.
-        List<long> ds = include ?? Enumerable.Range(1, _inputBlocks.Count).Select(i => (long)i).Where(i => !exclude.Contains(i)).ToList();
-        if (ds.Count == 0) throw new XexFilterException("ERROR - No blocks written");
+        List<long> indexes = include ?? Enumerable.Range(1, _inputBlocks.Count).Select(i => (long)i).Where(i => !exclude.Contains(i)).ToList();
+        if (indexes.Count == 0) throw new XexFilterException("ERROR - No blocks written");
 
-        FilterBlock block = BlockAt(ds[0]);
+        FilterBlock block = BlockAt(indexes[0]);
         List<byte> data = new(block.Data);
         int start = block.Start!.Value, end = block.End!.Value;
-        foreach (long d in ds.Skip(1))
+        foreach (long index in indexes.Skip(1))
         {
-            FilterBlock next = BlockAt(d);
+            FilterBlock next = BlockAt(index);
             // Merge only when the next block starts after the current end and the gap is at most
             // maxFill; zeros fill the gap. Example: $2000-$20FF then $2110-$21FF leave a hole of
             // 16, so maxFill 16 gives one block $2000-$21FF. Overlapping or backward blocks (hole
@@ -229,8 +229,8 @@ public sealed class XexFilterEngine
         // makes the map or the extracted ranges the real output, after every block has been
         // placed.
         _mapping = false;
-        if (_o.MemoryMap) WriteRange(0, 0xFFFF, _map);
-        else foreach ((int a, int b) in extract) WriteRange(a, b, _map.AsSpan(a, b - a + 1).ToArray());
+        if (_options.MemoryMap) WriteRange(0, 0xFFFF, _map);
+        else foreach ((int from, int to) in extract) WriteRange(from, to, _map.AsSpan(from, to - from + 1).ToArray());
     }
 
     private void WriteRange(int start, int end, byte[] data)
@@ -252,7 +252,7 @@ public sealed class XexFilterEngine
 
     private void WriteBlock(int start, int? end, byte[] data)
     {
-        if (_o.RemoveZeros)
+        if (_options.RemoveZeros)
         {
             // Blocks of one or two bytes keep their edge zeros. Longer ones are trimmed, then
             // split wherever five or more zeros follow in a row, and those zeros are dropped. An
@@ -277,12 +277,12 @@ public sealed class XexFilterEngine
             if (data.Length == 0) return;
         }
 
-        int a = data.Length;
+        int length = data.Length;
         if (_mapping)
         {
             // Later blocks overwrite earlier bytes in the map; anything past $FFFF is dropped,
             // e.g. 32 bytes at $FFF0 copy only 16.
-            int n = Math.Min(a, 0x10000 - start);
+            int n = Math.Min(length, 0x10000 - start);
             Array.Copy(data, 0, _map, start, n);
             return;
         }
@@ -290,48 +290,48 @@ public sealed class XexFilterEngine
         _outIndex++;
         // Each emitted block, overflow parts included, takes the next -a entry in order; an entry
         // without an end keeps the data length.
-        if (_o.Addresses is not null)
+        if (_options.Addresses is not null)
         {
             if (_newAddressPos >= _newAddresses.Count)
                 throw new XexFilterException("ERROR - Missing addresses in -a list");
-            (start, int? e) = _newAddresses[_newAddressPos++];
-            end = e ?? start + a - 1;
+            (start, int? newEnd) = _newAddresses[_newAddressPos++];
+            end = newEnd ?? start + length - 1;
             if (end is > 0xFFFF)
                 throw new XexFilterException($"ERROR - New end address {end} out of range");
         }
-        int e2 = end ?? start + a - 1;
-        int len2 = e2 - start + 1;
-        _written += len2;
+        int blockEnd = end ?? start + length - 1;
+        int blockLength = blockEnd - start + 1;
+        _written += blockLength;
 
         // Data longer than the target range is cut and marked "truncated"; shorter data is
         // zero-padded and marked "filled".
-        byte[] chunk = a == len2 ? data : data.AsSpan(0, Math.Min(a, len2)).ToArray();
-        if (a < len2) Array.Resize(ref chunk, len2);
-        string? msg = a > len2 ? "truncated" : a < len2 ? "filled" : null;
+        byte[] chunk = length == blockLength ? data : data.AsSpan(0, Math.Min(length, blockLength)).ToArray();
+        if (length < blockLength) Array.Resize(ref chunk, blockLength);
+        string? msg = length > blockLength ? "truncated" : length < blockLength ? "filled" : null;
 
-        if (_o.DataOnly)
+        if (_options.DataOnly)
         {
-            _log.WriteLine(BlockFormatter.DataOnlyLine(_outIndex, a));
+            _log.WriteLine(BlockFormatter.DataOnlyLine(_outIndex, length));
             _outputBlocks.Add(new FilterBlock { Index = _outIndex, Data = chunk });
         }
         else
         {
             // Block header is start then end, each little-endian; _written counts these 4 bytes
             // besides the payload.
-            _out.Write([(byte)start, (byte)(start >> 8), (byte)e2, (byte)(e2 >> 8)]);
-            _log.WriteLine(BlockFormatter.BlockLine(_outIndex, start, e2, chunk, msg));
-            _outputBlocks.Add(new FilterBlock { Index = _outIndex, Start = start, End = e2, Data = chunk, Message = msg });
+            _out.Write([(byte)start, (byte)(start >> 8), (byte)blockEnd, (byte)(blockEnd >> 8)]);
+            _log.WriteLine(BlockFormatter.BlockLine(_outIndex, start, blockEnd, chunk, msg));
+            _outputBlocks.Add(new FilterBlock { Index = _outIndex, Start = start, End = blockEnd, Data = chunk, Message = msg });
             _written += 4;
         }
 
         _out.Write(chunk);
-        if (a > len2)
+        if (length > blockLength)
         {
             // The overflow gets its own entry right after the one just used, so it continues where
             // the truncated block ended. Example: 100 bytes with -a $4000-$403F write 64 bytes,
             // then $4040-$4063 with the other 36.
-            _newAddresses.Insert(_newAddressPos, (start + len2, null));
-            WriteBlock(start + len2, null, data[len2..]);
+            _newAddresses.Insert(_newAddressPos, (start + blockLength, null));
+            WriteBlock(start + blockLength, null, data[blockLength..]);
         }
     }
 
