@@ -141,11 +141,11 @@ internal static partial class OptionParser
         }
 
         // The set is never empty because the list pattern requires at least one number.
-        long over = all.Max;
+        long highest = all.Max;
         // 0x10000 is allowed because a range ending at $FFFF produces it. It is then dropped
         // below.
-        if (over > 0x10000)
-            throw new XexFilterException($"Split address {over} is out of range");
+        if (highest > 0x10000)
+            throw new XexFilterException($"Split address {highest} is out of range");
 
         return all.Where(a => a <= 0xFFFF).Select(a => (int)a).ToList();
     }
@@ -221,7 +221,7 @@ internal static partial class OptionParser
         var result = new List<(int, int)>();
         // Without an explicit address, the first word goes to RUNAD ($02E0) and the first byte to
         // address 0.
-        long next = words ? 0x02E0 : 0;
+        long next = words ? Labels.RUNAD : 0;
         foreach (string item in list.Split(','))
         {
             string[] bounds = item.Split('=');

@@ -29,7 +29,7 @@ public sealed class XexFile
 
     public static XexFile Parse(byte[] bytes)
     {
-        XexFile f = new() { FileSize = bytes.Length };
+        XexFile xex = new() { FileSize = bytes.Length };
         // Last bytes seen at $02E0-$02E3, kept across blocks, so a block writing only one byte of
         // a vector combines with the other byte from an earlier block.
         byte[] vectors = new byte[4];
@@ -40,51 +40,51 @@ public sealed class XexFile
             switch (ev.Kind)
             {
                 case XexEventKind.Header:
-                    f.HeaderCount++;
+                    xex.HeaderCount++;
                     // Only the very first event can set this; a later $FFFF counts only in
                     // HeaderCount.
-                    if (first) f.StartsWithHeader = true;
+                    if (first) xex.StartsWithHeader = true;
                     pendingHeader = true;
                     break;
                 case XexEventKind.Block:
                     {
-                        XexSegment s = new() { Index = f.Segments.Count + 1, Offset = ev.Offset, Start = ev.Start, End = ev.End, Data = ev.Data, ReadLength = ev.ReadLength, HasHeader = pendingHeader };
-                        f.Segments.Add(s);
+                        XexSegment segment = new() { Index = xex.Segments.Count + 1, Offset = ev.Offset, Start = ev.Start, End = ev.End, Data = ev.Data, ReadLength = ev.ReadLength, HasHeader = pendingHeader };
+                        xex.Segments.Add(segment);
                         pendingHeader = false;
-                        if (s.IsTruncated)
-                            f.Problems.Add($"Blok {s.Index} je skrátený: {s.ReadLength} z {s.Length} bajtov");
-                        f.TrackVectors(s, vectors);
+                        if (segment.IsTruncated)
+                            xex.Problems.Add($"Blok {segment.Index} je skrátený: {segment.ReadLength} z {segment.Length} bajtov");
+                        xex.TrackVectors(segment, vectors);
                         break;
                     }
                 case XexEventKind.InvalidRange:
-                    f.Problems.Add($"Neplatné adresy {ev.Start}-{ev.End} na pozícii {ev.Offset}");
+                    xex.Problems.Add($"Neplatné adresy {ev.Start}-{ev.End} na pozícii {ev.Offset}");
                     break;
                 case XexEventKind.IncompleteAddress:
-                    f.Problems.Add($"Neúplná adresa na pozícii {ev.Offset}");
+                    xex.Problems.Add($"Neúplná adresa na pozícii {ev.Offset}");
                     break;
                 case XexEventKind.ExtraPointers:
-                    f.Problems.Add($"Nadbytočné adresy na konci súboru (pozícia {ev.Offset})");
+                    xex.Problems.Add($"Nadbytočné adresy na konci súboru (pozícia {ev.Offset})");
                     break;
             }
             first = false;
         }
-        if (!f.StartsWithHeader && bytes.Length > 0)
-            f.Problems.Insert(0, "Chýba hlavička $FFFF");
-        return f;
+        if (!xex.StartsWithHeader && bytes.Length > 0)
+            xex.Problems.Insert(0, "Chýba hlavička $FFFF");
+        return xex;
     }
 
-    private void TrackVectors(XexSegment seg, byte[] vectors)
+    private void TrackVectors(XexSegment segment, byte[] vectors)
     {
-        bool runW = false, initW = false;
-        for (int a = Math.Max(seg.Start, 0x02E0); a <= Math.Min(seg.End, 0x02E3); a++)
+        bool runWritten = false, initWritten = false;
+        for (int a = Math.Max(segment.Start, Labels.RUNAD); a <= Math.Min(segment.End, Labels.INITAD + 1); a++)
         {
-            vectors[a - 0x02E0] = seg.Data[a - seg.Start];
-            if (a < 0x02E2) runW = true; else initW = true;
+            vectors[a - Labels.RUNAD] = segment.Data[a - segment.Start];
+            if (a < Labels.INITAD) runWritten = true; else initWritten = true;
         }
-        if (runW) RunAddress = vectors[0] | (vectors[1] << 8);
+        if (runWritten) RunAddress = vectors[0] | (vectors[1] << 8);
         // Every block touching $02E2-$02E3 appends one init address, so repeats are possible; a
         // block touching $02E0-$02E1 replaces RunAddress. Bytes missing from a truncated block
         // read as zero.
-        if (initW) InitAddresses.Add(vectors[2] | (vectors[3] << 8));
+        if (initWritten) InitAddresses.Add(vectors[2] | (vectors[3] << 8));
     }
 }
