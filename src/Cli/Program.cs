@@ -11,8 +11,7 @@ public static class Program
 
     public static int Run(string[] args, TextWriter stdout, TextWriter stderr)
     {
-        var processPath = Environment.ProcessPath;
-        var argvZero = Path.GetFileName(processPath);
+        var argvZero = Path.GetFileName(Environment.ProcessPath);
         // ProcessPath can be null, and then the name falls back to xex26.exe.
         var fileName = argvZero is { Length: > 0 } ? argvZero : "xex26.exe";
         var name = Path.GetFileNameWithoutExtension(fileName);

@@ -36,7 +36,7 @@ public static partial class SlovakMessages
     {
         "truncated" => "skrátený",
         "filled" => "doplnený nulami",
-        _ when TruncatedAtRx() is var rx && rx.Match(note) is { Success: true } m => "skrátený na " + m.Groups[1].Value + " bajtov",
+        _ when TruncatedAtRx().Match(note) is { Success: true } m => "skrátený na " + m.Groups[1].Value + " bajtov",
         _ => note,
     };
 

@@ -348,8 +348,6 @@ public sealed class MainForm : Form
         // Input blocks preview: read and fix only, so the grid shows blocks even when a later filter fails.
         FilterOptions analysis = new() { RawInput = options.RawInput, Fix = options.Fix, Values = options.Values, Words = options.Words };
         analysis.Files.AddRange(options.Files);
-        // Only read and fix options go into this first run, so the input grid still fills when a
-        // later filter such as -i or -s fails.
         XexFilterEngine inputEngine = new(TextWriter.Null);
         string? inputError = Try(() => inputEngine.Run(analysis, null));
         Fill(_inputGrid, inputEngine.InputBlocks);
@@ -364,12 +362,11 @@ public sealed class MainForm : Form
         // The full filter run is skipped when reading already failed, and the input error is the
         // one shown and logged.
         string? outputError = inputError is null ? Try(() => outputEngine.Run(preview, null)) : null;
-        string? logError = inputError ?? outputError;
-        if (logError is not null) log.WriteLine(logError);
+        string? error = inputError ?? outputError;
+        if (error is not null) log.WriteLine(error);
         Fill(_outputGrid, outputEngine.OutputBlocks);
         _log.Text = log.ToString();
 
-        string? error = inputError ?? outputError;
         if (options.Files.Count == 0 && options.Values is null && options.Words is null)
         {
             SetStatus("Pridaj XEX súbory (Súbor > Pridať súbory alebo ich pretiahni do okna).", false);
